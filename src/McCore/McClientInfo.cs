@@ -10,6 +10,9 @@ namespace zenrelin.McCore
     {
         private long _requestCount;
 
+        /// <summary>Byte totals in and out, added with Interlocked by the session thread.</summary>
+        public long TotalIn, TotalOut;
+
         public int Id { get; set; }
 
         public string Remote { get; set; }

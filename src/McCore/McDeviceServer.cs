@@ -177,6 +177,8 @@ namespace zenrelin.McCore
                 {
                     _listener = new TcpListener(IPAddress.Any, port);
                     _listener.Start();
+                    // Port 0 binds any free port; Port then tells the one actually bound.
+                    Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
                     // _running must be true before the accept thread starts, because AcceptLoop
                     // exits at once when it reads false.
                     _running = true;
@@ -270,8 +272,8 @@ namespace zenrelin.McCore
                 Index = Interlocked.Increment(ref _packetIndex), Time = DateTime.Now,
                 Direction = isRequest ? "← 请求" : "→ 响应", IsRequest = isRequest,
                 Protocol = "MC-" + (frame != null && frame.Length >= 2 && (frame[0] == 0xD4 || frame[0] == 0x54) ? "4E" : "3E"),
-                Command = command, EndCode = endCode, ErrorCode = isRequest ? 0 : endCode,
-                RemoteEndPoint = remote ?? clientInfo.RemoteAddress, RequestBytes = requestFrame == null ? new byte[0] : (byte[])requestFrame.Clone(), PacketBytes = frame == null ? new byte[0] : (byte[])frame.Clone()
+                Function = command, EndCode = endCode, ErrorCode = isRequest ? 0 : endCode,
+                Remote = remote ?? clientInfo.Remote, Length = frame == null ? 0 : frame.Length, IsError = endCode != 0, RequestBytes = requestFrame == null ? new byte[0] : (byte[])requestFrame.Clone(), PacketBytes = frame == null ? new byte[0] : (byte[])frame.Clone()
             });
         }
 
@@ -330,7 +332,7 @@ namespace zenrelin.McCore
                     _infos[client] = new McClientInfo
                     {
                         Id = Interlocked.Increment(ref _nextClientId),
-                        RemoteAddress = remote,
+                        Remote = remote,
                         ConnectedAt = DateTime.Now
                     };
                 }
@@ -383,6 +385,7 @@ namespace zenrelin.McCore
                         {
                             Interlocked.Add(ref clientInfo.TotalIn, frame.Length);
                             Interlocked.Add(ref clientInfo.TotalOut, outbound);
+                            clientInfo.Touch(frame[0] == McProtocol.SubHeader4EReq ? "4E" : "3E", McProtocol.MaxWordPoints);
                         }
                         WriteVerbose(string.Format("[MC-Server] → 响应 {0} 字节（第#{1}个），正在发送…",
                             resp.Length, FrameCount));
@@ -427,10 +430,10 @@ namespace zenrelin.McCore
                 return BuildResponse(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo,
                                      McError.BadDataLength, new byte[0]);
 
-            // The first data word is read as the subcommand and the second as the command, both
-            // low byte first. Data bytes 01 00 01 04 give sub 0x0001 and cmd 0x0401.
-            int sub = frame[dataStart] | (frame[dataStart + 1] << 8);
-            int cmd = (frame[dataStart + 2] | (frame[dataStart + 3] << 8)) & 0xFFFF;
+            // The first data word is read as the command and the second as the subcommand, both
+            // low byte first. Data bytes 01 04 01 00 give cmd 0x0401 and sub 0x0001.
+            int cmd = frame[dataStart] | (frame[dataStart + 1] << 8);
+            int sub = (frame[dataStart + 2] | (frame[dataStart + 3] << 8)) & 0xFFFF;
             int pos = dataStart + 4;
             // req holds only the bytes after the command words, so each handler indexes its fields
             // from zero. A four-byte data part gives an empty array, which every handler rejects
@@ -444,9 +447,9 @@ namespace zenrelin.McCore
             WriteVerbose(string.Format("[MC-Server]   命令 0x{0:X4} 子命令 {1}{2}",
                 cmd, sub, cmd == 0x0401 ? "成批读<==" : cmd == 0x1401 ? "成批写==>" : cmd == 0x0403 ? "随机读<==" : cmd == 0x1402 ? "随机写==>" : cmd + " 未知指令！<*==>"));
 
-            // Only subcommand 0x0001 is served. Any other value counts as an error and is answered
+            // Only subcommands 0x0000 and 0x0001 are served. Any other value counts as an error and is answered
             // with BadSubcommand before the command is examined.
-            if (sub != 0x0001)
+            if (sub != 0x0000 && sub != 0x0001)
             {
                 _stats.AddError();
                 return BuildResponse(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo,

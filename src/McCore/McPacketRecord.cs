@@ -29,5 +29,17 @@ namespace zenrelin.McCore
         public string Hex { get; set; }
 
         public bool IsError { get; set; }
+
+        public bool IsRequest { get; set; }
+
+        public string Protocol { get; set; }
+
+        public int EndCode { get; set; }
+
+        public int ErrorCode { get; set; }
+
+        public byte[] RequestBytes { get; set; }
+
+        public byte[] PacketBytes { get; set; }
     }
 }

@@ -65,6 +65,7 @@ namespace zenrelin.McCore
         // 响应结束代码 (非正常结束代码)
         // ---------------------------------------------------------------
         public const ushort EndOk = 0x0000;
+        public const ushort EndCodeOk = EndOk;
         /// <summary>
         /// Abnormal end codes. DescribeEndCode has a case for each of these and for EndOk, and
         /// returns its default text for any other value.

@@ -155,6 +155,17 @@ namespace zenrelin.McCore
             return start + count <= limit;
         }
 
+        public bool IsValid(byte code, int start) { return this.CheckRange(code, start, 1); }
+
+        public bool IsValid(byte code, int start, int count) { return this.CheckRange(code, start, count); }
+
+        public ushort[] ReadWords(byte code, int start, int count)
+        {
+            ushort[] values;
+            this.TryReadWords(code, start, count, out values);
+            return values;
+        }
+
         // ---- word space ----
 
         public ushort GetWord(byte code, int address)
