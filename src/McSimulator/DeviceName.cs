@@ -30,9 +30,13 @@ namespace zenrelin.McSimulator
             return Array.IndexOf(AreaPrefixes, area) >= 0;
         }
 
+        /// <summary>The bit areas among AreaPrefixes; the rest hold words.</summary>
+        private static readonly string[] BitAreas =
+            { "cy", "cx", "sm", "ct", "st", "tc", "ts", "x", "y", "m", "l", "f" };
+
         public static bool IsBitArea(string area)
         {
-            return true;
+            return Array.IndexOf(BitAreas, area) >= 0;
         }
     }
 }

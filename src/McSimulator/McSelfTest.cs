@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using zenrelin.McCore;
 
 namespace zenrelin.McSimulator
 {

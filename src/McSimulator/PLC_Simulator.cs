@@ -24,13 +24,30 @@ internal sealed class ImportReportData
     public string PlainText;
     public List<Group> Groups;
 
-    public Group AddGroup(string title)
+    /// <summary>
+    /// The fields ImportReportDialog shows: the source file, advice text, status and summary,
+    /// the diagnosis, the X/Y rows without a point, the row count and type statistics.
+    /// </summary>
+    public string CsvPath, Diagnostics, Status, Summary, Diagnosis, DiagnosisDetail;
+    public int MissingX, MissingY, Rows;
+    public string Supported, Unsupported, TypeStats, UnsupportedTypes, Changes;
+
+    public string GetDiagnosisLine()
     {
-        return default(Group);
+        return Diagnosis ?? Status ?? "";
     }
 
+    public Group AddGroup(string title)
+    {
+        var group = new Group(title);
+        (Groups ?? (Groups = new List<Group>())).Add(group);
+        return group;
+    }
+
+    /// <summary>Adds to the last group, opening an untitled one when there is none.</summary>
     public void Add(string name, string value)
     {
+        (Groups != null && Groups.Count != 0 ? Groups[Groups.Count - 1] : AddGroup("")).Add(name, value);
     }
     /// <summary>
     /// One name/value line of a report group; both fields are plain strings.
@@ -46,6 +63,8 @@ internal sealed class ImportReportData
 
         public Row(string name, string value)
         {
+            Name = name;
+            Value = value;
         }
     }
     /// <summary>
@@ -62,11 +81,14 @@ internal sealed class ImportReportData
 
         public Group(string title)
         {
+            Title = title;
+            Rows = new List<Row>();
         }
 
         public Group Add(string name, string value)
         {
-            return default(Group);
+            (Rows ?? (Rows = new List<Row>())).Add(new Row(name, value));
+            return this;
         }
     }
 }
@@ -78,13 +100,19 @@ internal static class DesignUtil
         {
             get
             {
-return true;
+return Classify(System.ComponentModel.LicenseManager.UsageMode == System.ComponentModel.LicenseUsageMode.Designtime,
+    System.Diagnostics.Process.GetCurrentProcess().ProcessName, Assembly.GetEntryAssembly());
             }
         }
 
+    /// <summary>
+    /// Design time is forced, reported by the licence manager, or a designer host (devenv) that
+    /// loaded this assembly without being its entry.
+    /// </summary>
     internal static bool Classify(bool licenseDesigntime, string hostProcess, Assembly entry)
     {
-return true;
+return ForceDesignMode || licenseDesigntime ||
+    (string.Equals(hostProcess, "devenv", StringComparison.OrdinalIgnoreCase) && entry != typeof(DesignUtil).Assembly);
     }
 }
 internal static class Ui
@@ -121,56 +149,91 @@ internal static class Ui
     /// </summary>
     public static Button Btn(string text, int width, EventHandler onClick)
     {
-        return default(Button);
+        var b = new Button { Text = text, Width = width, Height = 28, Font = Normal, FlatStyle = FlatStyle.Flat,
+            BackColor = Color.White, ForeColor = TextMain, Margin = new Padding(3), Cursor = Cursors.Hand };
+        b.FlatAppearance.BorderColor = Border;
+        if (onClick != null) b.Click += onClick;
+        return b;
     }
 
     public static Button PrimaryBtn(string text, int width, EventHandler onClick)
     {
-        return default(Button);
+        var b = Btn(text, width, onClick);
+        b.BackColor = Primary; b.ForeColor = Color.White; b.Font = Bold;
+        b.FlatAppearance.BorderColor = Primary;
+        return b;
     }
 
     public static Button DangerBtn(string text, int width, EventHandler onClick)
     {
-        return default(Button);
+        var b = Btn(text, width, onClick);
+        b.BackColor = Danger; b.ForeColor = Color.White; b.Font = Bold;
+        b.FlatAppearance.BorderColor = Danger;
+        return b;
     }
 
     public static Label Lbl(string text, int width)
     {
-        return default(Label);
+        return new Label { Text = text, Width = width, Height = 28, Font = Normal, ForeColor = TextMain,
+            TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(3) };
     }
 
     public static TextBox Txt(int width, string text)
     {
-        return default(TextBox);
+        return new TextBox { Width = width, Text = text, Font = Normal, Margin = new Padding(3, 5, 3, 3) };
     }
 
     public static ComboBox Combo(int width, string[] items, int selectedIndex)
     {
-        return default(ComboBox);
+        var c = new ComboBox { Width = width, Font = Normal, DropDownStyle = ComboBoxStyle.DropDownList, Margin = new Padding(3, 5, 3, 3) };
+        c.Items.AddRange(items);
+        if (selectedIndex >= 0 && selectedIndex < items.Length) c.SelectedIndex = selectedIndex;
+        return c;
     }
 
     public static NumericUpDown Num(int width, int min, int max, int value)
     {
-        return default(NumericUpDown);
+        return new NumericUpDown { Width = width, Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, value)),
+            Font = Normal, Margin = new Padding(3, 5, 3, 3) };
     }
 
     public static CheckBox Chk(string text, bool value)
     {
-        return default(CheckBox);
+        return new CheckBox { Text = text, Checked = value, AutoSize = true, Font = Normal, ForeColor = TextMain, Margin = new Padding(3, 7, 3, 3) };
     }
 
     public static Panel Toolbar(params Control[] controls)
     {
-        return default(Panel);
+        var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 38, BackColor = Surface, Padding = new Padding(4),
+            WrapContents = false };
+        bar.Controls.AddRange(controls);
+        return bar;
     }
 
     public static Panel Separator()
     {
-        return default(Panel);
+        return new Panel { Width = 1, Height = 26, BackColor = Border, Margin = new Padding(6, 4, 6, 4) };
     }
 
     public static void StyleGrid(DataGridView g, bool cellSelect)
     {
+        g.BackgroundColor = Color.White;
+        g.BorderStyle = BorderStyle.None;
+        g.GridColor = Border;
+        g.Font = Normal;
+        g.RowHeadersVisible = false;
+        g.AllowUserToAddRows = false;
+        g.AllowUserToDeleteRows = false;
+        g.AllowUserToResizeRows = false;
+        g.AutoGenerateColumns = false;
+        g.SelectionMode = cellSelect ? DataGridViewSelectionMode.CellSelect : DataGridViewSelectionMode.FullRowSelect;
+        g.EnableHeadersVisualStyles = false;
+        g.ColumnHeadersDefaultCellStyle.BackColor = Surface;
+        g.ColumnHeadersDefaultCellStyle.ForeColor = TextMuted;
+        g.ColumnHeadersDefaultCellStyle.Font = Bold;
+        g.DefaultCellStyle.SelectionBackColor = PrimaryLight;
+        g.DefaultCellStyle.SelectionForeColor = TextMain;
+        g.EnableDoubleBuffer(true);
     }
 
     /// <summary>
@@ -179,30 +242,41 @@ internal static class Ui
     /// </summary>
     public static void EnableDoubleBuffer(this Control control, bool enable)
     {
+        // DoubleBuffered is protected, so it is set through reflection.
+        typeof(Control).GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic)
+            .SetValue(control, enable, null);
     }
 
     public static DataGridViewTextBoxColumn TextColumn(string header, string dataProperty, int width, bool readOnly)
     {
-        return default(DataGridViewTextBoxColumn);
+        return new DataGridViewTextBoxColumn { HeaderText = header, DataPropertyName = dataProperty, Name = dataProperty,
+            Width = width, ReadOnly = readOnly, SortMode = DataGridViewColumnSortMode.NotSortable };
     }
 
     public static DataGridViewCheckBoxColumn CheckColumn(string header, string dataProperty, int width)
     {
-        return default(DataGridViewCheckBoxColumn);
+        return new DataGridViewCheckBoxColumn { HeaderText = header, DataPropertyName = dataProperty, Name = dataProperty, Width = width };
     }
 
     public static Label SectionTitle(string text)
     {
-        return default(Label);
+        return new Label { Text = text, Dock = DockStyle.Top, Height = 30, Font = Title, ForeColor = TextMain,
+            TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0) };
     }
 
     public static Panel Card(int width, int height)
     {
-        return default(Panel);
+        var card = new Panel { Width = width, Height = height, BackColor = Color.White, Padding = new Padding(8) };
+        card.Paint += (s, e) => ZenrelinUi.PaintCard(e.Graphics, card.ClientRectangle, card.DisplayRectangle);
+        return card;
     }
 
     public static string FormatBytes(long bytes)
     {
-        return default(string);
+        // 1023 stays "1023 B", 1536 becomes "1.5 KB".
+        if (bytes < 1024) return bytes + " B";
+        if (bytes < 1024L * 1024) return (bytes / 1024.0).ToString("0.#") + " KB";
+        if (bytes < 1024L * 1024 * 1024) return (bytes / (1024.0 * 1024)).ToString("0.#") + " MB";
+        return (bytes / (1024.0 * 1024 * 1024)).ToString("0.##") + " GB";
     }
 } }

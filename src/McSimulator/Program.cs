@@ -54,7 +54,7 @@ namespace zenrelin.McSimulator
 					// The tests use server.Port, read after Start(0), so they connect wherever the
 					// server actually bound.
 					server.Start(0);
-					RunAndReport(McTag, McSelfTest.RunAll(McHost, server.Port));
+					RunAndReport(McTag, McSelfTest.RunAll(Host, server.Port));
 				}
 				finally
 				{
@@ -71,7 +71,7 @@ namespace zenrelin.McSimulator
 				try
 				{
 					server.Start(0);
-					failures += RunAndReport(McTag, McSelfTest.RunAll(McHost, server.Port));
+					failures += RunAndReport(McTag, McSelfTest.RunAll(Host, server.Port));
 				}
 				finally
 				{
