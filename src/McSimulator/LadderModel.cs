@@ -84,13 +84,14 @@ namespace zenrelin.McSimulator
         public bool IsBit { get { return McAddress.IsBit(Code); } }
 
         /// <summary>
-        /// Takes a name DeviceName accepts (area and four digits, as D0100) whose area the device
-        /// server knows; null otherwise.
+        /// Takes a name DeviceName accepts (area and four digits, as X0010) whose area the device
+        /// server knows, or else a device server name (D100, X17); null otherwise.
         /// </summary>
         public static WatchItem Parse(string name)
         {
             string area; int number; byte code;
-            if (!DeviceName.TryParse(name, out area, out number) || !PlcRuntime.TryCode(area, out code)) return null;
+            if (!(DeviceName.TryParse(name, out area, out number) && PlcRuntime.TryCode(area, out code)) &&
+                !PlcRuntime.TryAddress(name, out code, out number)) return null;
             return new WatchItem { Name = name.Trim().ToUpperInvariant(), Code = code, Number = number };
         }
     }

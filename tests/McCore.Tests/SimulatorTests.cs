@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using zenrelin.McCore;
+using zenrelin.McSimulator;
+using Xunit;
+
+public class SimulatorTests
+{
+    static string Data(string name) { return Path.Combine(AppContext.BaseDirectory, "data", name); }
+
+    [Fact]
+    public void SqliteReadsRowsAcrossPagesOverflowAndRowidAlias()
+    {
+        var db = SqliteDb.Open(Data("sample.db"));
+        Assert.Equal(new[] { "Notes", "Tags" }, db.TableNames.OrderBy(t => t));
+        Assert.Equal(new[] { "Id", "Name", "Device", "Value" }, db.Columns("Tags"));
+        var tags = db.Rows("Tags");
+        Assert.Equal(300, tags.Count);
+        for (int i = 1; i <= 300; i++)
+        {
+            var r = tags[i - 1];
+            Assert.Equal(i * 3L, r[0]);
+            Assert.Equal("tag" + i, SqliteDb.AsString(r[1]));
+            Assert.Equal("D" + i, r[2]);
+            Assert.Equal(i + 0.5, r[3]);
+        }
+        var notes = db.Rows("Notes");
+        Assert.Equal(string.Concat(Enumerable.Repeat("0123456789", 300)), notes[0][0]);
+        Assert.Equal(-7L, SqliteDb.AsLong(notes[1][1], 0));
+        Assert.Equal(9L, SqliteDb.AsLong("x", 9));
+        Assert.False(db.HasTable("Missing"));
+        Assert.Null(db.Rows("Missing"));
+        Assert.Equal(-1, SqliteDb.IndexOf(db.Columns("Tags"), "Other"));
+        Assert.Null(SqliteDb.FromBytes(new byte[200]));
+    }
+
+    [Fact]
+    public void ImporterReadsProgramsTagsAndLadder()
+    {
+        var r = GxwImporter.Import(Data("project.gxw"));
+        Assert.Equal("Q03UDE", r.Machine);
+        Assert.Equal(new[] { "MAIN", "SUB" }, r.Programs);
+        Assert.Equal(new[] { "X0000", "Y0000", "D0001" }, r.Project.Tags.Select(t => t.Name));
+        var rungs = r.Project.Ladder.Rungs;
+        Assert.Equal(5, rungs.Count);
+        Assert.Equal(2, rungs[0].Stages[0].Branches.Count);
+        Assert.Equal("NC", rungs[0].Stages[1].Branches[0][0].Type);
+        Assert.Equal(new[] { "TON", "SET" }, rungs[1].Outputs.Select(o => o.Type));
+        Assert.Equal(10, rungs[1].Outputs[0].Preset);
+        Assert.Equal(new[] { "MOVE", "ADD" }, rungs[2].Outputs.Select(o => o.Type));
+        Assert.Equal("CTU", rungs[3].Outputs[0].Type);
+        Assert.Equal("SUB", rungs[4].Section);
+        Assert.Equal("RTRIG", rungs[4].Stages[0].Branches[0][0].Type);
+        Assert.Equal("1", r.ReportData.Unsupported);
+        Assert.Contains("CJ", r.ReportData.UnsupportedTypes);
+
+        string bad = Path.GetTempFileName();
+        File.WriteAllText(bad, "not a project");
+        var f = GxwImporter.Import(bad);
+        Assert.Null(f.Project);
+        Assert.Equal("导入失败", f.ReportData.Status);
+        File.Delete(bad);
+    }
+
+    static LsNode N(string type, string addr) { return new LsNode { Type = type, Addr = addr }; }
+
+    [Fact]
+    public void ComposedRungRunsAgainstMemory()
+    {
+        var stage = new LsStage(N("NO", "X0"));
+        stage.Branches.Add(new List<LsNode> { N("NO", "M0") });
+        var outs = new List<LsOutSpec>
+        {
+            new LsOutSpec { Type = "coil", Addr = "Y0" }, new LsOutSpec { Type = "SET", Addr = "M1" },
+            new LsOutSpec { Type = "TON", Addr = "T0", Preset = 2 }, new LsOutSpec { Type = "CTU", Addr = "C0", Preset = 2 },
+            new LsOutSpec { Type = "MOVE", Src = "K5", Addr = "D0" }, new LsOutSpec { Type = "ADD", Src = "D0", Src2 = "K1", Addr = "D1" },
+        };
+        var rung = LsRungComposer.Compose(new List<LsStage> { stage, new LsStage(N("NC", "X1")) }, outs);
+        Assert.Equal(new[] { "COIL", "SET", "TON", "CTU", "MOVE", "ADD" }, rung.Outputs.Select(o => o.Type));
+        var project = new LsProject { Rungs = { rung, LsRungComposer.Compose(new List<LsStage> { new LsStage(N("NO", "T0")) },
+            new List<LsOutSpec> { new LsOutSpec { Type = "COIL", Addr = "Y1" } }) } };
+        var mem = new PlcMemory();
+        var rt = new PlcRuntime(mem);
+        rt.Scan(project);
+        Assert.False(mem.GetBit(McDevices.Y, 0));
+        mem.SetBit(McDevices.M, 0, true);                     // parallel branch closes
+        rt.Scan(project);
+        Assert.True(mem.GetBit(McDevices.Y, 0));
+        Assert.True(mem.GetBit(McDevices.M, 1));
+        Assert.Equal(5, mem.GetWord(McDevices.D, 0));
+        Assert.Equal(6, mem.GetWord(McDevices.D, 1));
+        Assert.Equal(1, mem.GetWord(McDevices.CN, 0));
+        Assert.False(mem.GetBit(McDevices.Y, 1));
+        rt.Scan(project);                                     // timer reaches its preset
+        Assert.True(mem.GetBit(McDevices.Y, 1));
+        Assert.Equal(1, mem.GetWord(McDevices.CN, 0));        // counter counts edges only
+        mem.SetBit(McDevices.X, 1, true);                     // NC opens the rung
+        rt.Scan(project);
+        Assert.False(mem.GetBit(McDevices.Y, 0));
+        Assert.True(mem.GetBit(McDevices.M, 1));
+        Assert.Equal(0, mem.GetWord(McDevices.TN, 0));
+    }
+
+    [Fact]
+    public void EditorBuildsRungAndUndoRedoRestoresIt()
+    {
+        var ed = new LadderEditorControl();
+        ed.Project = new LsProject();
+        var insert = typeof(LadderEditorControl).GetMethod("Insert", BindingFlags.NonPublic | BindingFlags.Instance);
+        insert.Invoke(ed, new object[] { N("NO", "X0") });
+        insert.Invoke(ed, new object[] { N("COIL", "Y0") });
+        Assert.Single(ed.Project.Rungs);
+        Assert.Single(ed.Project.Rungs[0].Outputs);
+        ed.Undo();
+        Assert.Empty(ed.Project.Rungs[0].Outputs);
+        ed.Undo();
+        ed.Undo();
+        Assert.Empty(ed.Project.Rungs);
+        ed.Redo(); ed.Redo(); ed.Redo();
+        Assert.Equal("X0", ed.Project.Rungs[0].Stages[0].Branches[0][0].Addr);
+        Assert.Equal("Y0", ed.Project.Rungs[0].Outputs[0].Addr);
+    }
+
+    [Fact]
+    public void SelfTestsAndDeviceNames()
+    {
+        Assert.All(StSelfTest.RunAll(), i => Assert.True(i.Pass, i.Name + ": " + i.Detail));
+        Assert.True(DeviceName.IsBitArea("x"));
+        Assert.False(DeviceName.IsBitArea("dt"));
+        Assert.Equal(McDevices.D, WatchItem.Parse("d0100").Code);
+        Assert.Equal(100, WatchItem.Parse("D0100").Number);
+        Assert.Null(WatchItem.Parse("DT0100"));
+    }
+}
