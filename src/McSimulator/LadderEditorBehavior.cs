@@ -554,7 +554,7 @@ namespace zenrelin.McSimulator
                         g.DrawLine(pen, c.X, cy, c.X + 8, cy);
                         var box = new Rectangle(c.X + 8, c.Y + 6, c.Width - 16, c.Height - 12);
                         g.DrawRectangle(sym, box);
-                        g.DrawString(n.Type == "CMP" ? n.Src + n.Cmd + n.Src2 : n.Type + " " + Operands(n), FAddr2, new SolidBrush(CLabel), box, AddrFmt);
+                        using (var text = new SolidBrush(CLabel)) g.DrawString(n.Type == "CMP" ? n.Src + n.Cmd + n.Src2 : n.Type + " " + Operands(n), FAddr2, text, box, AddrFmt);
                         return;
                 }
             }
