@@ -387,19 +387,21 @@ namespace zenrelin.McSimulator
 
         public void Undo()
         {
-            if (_undo.Count == 0) return;
-            _redo.Add(_lastJson);
-            string json = _undo[_undo.Count - 1];
-            _undo.RemoveAt(_undo.Count - 1);
-            Restore(json);
+            Step(_undo, _redo);
         }
 
         public void Redo()
         {
-            if (_redo.Count == 0) return;
-            _undo.Add(_lastJson);
-            string json = _redo[_redo.Count - 1];
-            _redo.RemoveAt(_redo.Count - 1);
+            Step(_redo, _undo);
+        }
+
+        /// <summary>Restores the newest snapshot of one history, keeping the current state in the other.</summary>
+        private void Step(List<string> from, List<string> to)
+        {
+            if (from.Count == 0) return;
+            to.Add(_lastJson);
+            string json = from[from.Count - 1];
+            from.RemoveAt(from.Count - 1);
             Restore(json);
         }
 
