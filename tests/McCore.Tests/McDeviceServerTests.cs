@@ -6,7 +6,7 @@ using Xunit;
 public class McDeviceServerTests
 {
     // 3E (or 4E) request: header, timer 10 00, command, subcommand, data.
-    static byte[] Frame(bool is4E, int cmd, int sub, params byte[] data)
+    internal static byte[] Frame(bool is4E, int cmd, int sub, params byte[] data)
     {
         int len = 6 + data.Length;
         var h = is4E ? new byte[] { 0x54, 0, 0x34, 0x12, 0, 0 } : new byte[] { 0x50, 0 };
@@ -20,7 +20,7 @@ public class McDeviceServerTests
         return f;
     }
 
-    static byte[] Send(NetworkStream ns, byte[] req)
+    internal static byte[] Send(NetworkStream ns, byte[] req)
     {
         ns.Write(req, 0, req.Length);
         var buf = new byte[4096];

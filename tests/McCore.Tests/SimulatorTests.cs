@@ -134,4 +134,27 @@ public class SimulatorTests
         Assert.Equal(100, WatchItem.Parse("D0100").Number);
         Assert.Null(WatchItem.Parse("DT0100"));
     }
+
+    [Fact]
+    public void MainFormServesClientIntoWatchTableAndReportListsImport()
+    {
+        var form = new MainForm();
+        Func<string, object> field = n => typeof(MainForm).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        Action<string, object[]> call = (n, a) => typeof(MainForm).GetMethod(n, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, a);
+        ((System.Windows.Forms.NumericUpDown)field("_numPort")).Value = 0;
+        call("StartServer", null);
+        call("AddWatch", new object[] { "D0100" });
+        var server = (McDeviceServer)field("_server");
+        using (var tcp = new System.Net.Sockets.TcpClient("localhost", server.Port))
+            McDeviceServerTests.Send(tcp.GetStream(), McDeviceServerTests.Frame(false, 0x1401, 0, 100, 0, 0, 0xA8, 1, 0, 0x34, 0x12));
+        call("RefreshView", null);
+        Assert.Equal("4660", ((System.ComponentModel.BindingList<WatchItem>)field("_watch"))[0].Value);
+        Assert.NotEmpty((System.ComponentModel.BindingList<McPacketRecord>)field("_packets"));
+        form.Dispose();
+
+        var dlg = new ImportReportDialog(GxwImporter.Import(Data("project.gxw")).ReportData);
+        var list = (System.Windows.Forms.ListView)typeof(ImportReportDialog).GetField("_list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
+        Assert.Contains(list.Items.Cast<System.Windows.Forms.ListViewItem>(), i => i.SubItems[1].Text == "CJ×1");
+        dlg.Dispose();
+    }
 }
