@@ -99,7 +99,8 @@ namespace zenrelin.McSimulator
     /// <summary>
     /// Scans a ladder against a PlcMemory: each rung's power runs through its stages to its
     /// outputs. Timers count 100 ms ticks in TN and counters count rising edges in CN; their done
-    /// bits are kept here and read by contacts on T and C. Probes holds 1 or 0 per node key
+    /// bits are kept here and read by contacts on T and C. A bit point is one word, as the server
+    /// keeps it: 0x10 for ON, 0 for OFF. Probes holds 1 or 0 per node key
     /// ("rung:stage:branch:node", outputs under stage "o") after each scan.
     /// </summary>
     internal sealed class PlcRuntime
@@ -162,13 +163,13 @@ namespace zenrelin.McSimulator
             bool done;
             if (code == McDevices.T) return _timerDone.TryGetValue(n, out done) && done;
             if (code == McDevices.C) return _counterDone.TryGetValue(n, out done) && done;
-            return McAddress.IsBit(code) ? _memory.GetBit(code, n) : _memory.GetWord(code, n) != 0;
+            return _memory.GetWord(code, n) != 0;
         }
 
         private void SetBit(string addr, bool value)
         {
             byte code; int n;
-            if (TryAddress(addr, out code, out n)) _memory.SetBit(code, n, value);
+            if (TryAddress(addr, out code, out n)) _memory.SetWord(code, n, value ? (ushort)0x10 : (ushort)0);
         }
 
         private void SetWord(string addr, int value)

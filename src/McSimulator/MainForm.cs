@@ -128,7 +128,7 @@ namespace zenrelin.McSimulator
         {
             int v;
             string text = (item.Value ?? "").Trim();
-            if (item.IsBit) _server.Memory.SetBit(item.Code, item.Number, text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) || text.Equals("ON", StringComparison.OrdinalIgnoreCase));
+            if (item.IsBit) _server.Memory.SetWord(item.Code, item.Number, text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) || text.Equals("ON", StringComparison.OrdinalIgnoreCase) ? (ushort)0x10 : (ushort)0);
             else if (int.TryParse(text, out v)) _server.Memory.SetWord(item.Code, item.Number, (ushort)v);
         }
 
@@ -149,7 +149,7 @@ namespace zenrelin.McSimulator
             if (!_gridWatch.IsCurrentCellInEditMode)
             {
                 foreach (var w in _watch)
-                    w.Value = w.IsBit ? (_server.Memory.GetBit(w.Code, w.Number) ? "1" : "0") : ((short)_server.Memory.GetWord(w.Code, w.Number)).ToString();
+                    w.Value = w.IsBit ? (_server.Memory.GetWord(w.Code, w.Number) != 0 ? "1" : "0") : ((short)_server.Memory.GetWord(w.Code, w.Number)).ToString();
                 _gridWatch.Invalidate();
             }
         }

@@ -67,8 +67,19 @@ public class SimulatorTests
 
     static LsNode N(string type, string addr) { return new LsNode { Type = type, Addr = addr }; }
 
+    // An MC client's bit write (pairs 10 00 / 00 00) and bit read of one point.
+    static void BitWrite(System.Net.Sockets.NetworkStream ns, byte code, int n, bool on)
+    {
+        McDeviceServerTests.Send(ns, McDeviceServerTests.Frame(false, 0x1401, 1, (byte)n, 0, 0, code, 1, 0, on ? (byte)0x10 : (byte)0, 0));
+    }
+
+    static bool BitRead(System.Net.Sockets.NetworkStream ns, byte code, int n)
+    {
+        return McDeviceServerTests.Send(ns, McDeviceServerTests.Frame(false, 0x0401, 1, (byte)n, 0, 0, code, 1, 0))[11] == 0x10;
+    }
+
     [Fact]
-    public void ComposedRungRunsAgainstMemory()
+    public void ComposedRungRunsAgainstWhatClientsWrite()
     {
         var stage = new LsStage(N("NO", "X0"));
         stage.Branches.Add(new List<LsNode> { N("NO", "M0") });
@@ -81,27 +92,38 @@ public class SimulatorTests
         var rung = LsRungComposer.Compose(new List<LsStage> { stage, new LsStage(N("NC", "X1")) }, outs);
         Assert.Equal(new[] { "COIL", "SET", "TON", "CTU", "MOVE", "ADD" }, rung.Outputs.Select(o => o.Type));
         var project = new LsProject { Rungs = { rung, LsRungComposer.Compose(new List<LsStage> { new LsStage(N("NO", "T0")) },
-            new List<LsOutSpec> { new LsOutSpec { Type = "COIL", Addr = "Y1" } }) } };
-        var mem = new PlcMemory();
+            new List<LsOutSpec> { new LsOutSpec { Type = "COIL", Addr = "Y1" } }),
+            LsRungComposer.Compose(new List<LsStage> { new LsStage(N("RTRIG", "X2")) },
+            new List<LsOutSpec> { new LsOutSpec { Type = "ADD", Src = "D20", Src2 = "K1", Addr = "D20" } }) } };
+        var server = new McDeviceServer();
+        server.Start(0);
+        var mem = server.Memory;
         var rt = new PlcRuntime(mem);
-        rt.Scan(project);
-        Assert.False(mem.GetBit(McDevices.Y, 0));
-        mem.SetBit(McDevices.M, 0, true);                     // parallel branch closes
-        rt.Scan(project);
-        Assert.True(mem.GetBit(McDevices.Y, 0));
-        Assert.True(mem.GetBit(McDevices.M, 1));
-        Assert.Equal(5, mem.GetWord(McDevices.D, 0));
-        Assert.Equal(6, mem.GetWord(McDevices.D, 1));
-        Assert.Equal(1, mem.GetWord(McDevices.CN, 0));
-        Assert.False(mem.GetBit(McDevices.Y, 1));
-        rt.Scan(project);                                     // timer reaches its preset
-        Assert.True(mem.GetBit(McDevices.Y, 1));
-        Assert.Equal(1, mem.GetWord(McDevices.CN, 0));        // counter counts edges only
-        mem.SetBit(McDevices.X, 1, true);                     // NC opens the rung
-        rt.Scan(project);
-        Assert.False(mem.GetBit(McDevices.Y, 0));
-        Assert.True(mem.GetBit(McDevices.M, 1));
-        Assert.Equal(0, mem.GetWord(McDevices.TN, 0));
+        using (var tcp = new System.Net.Sockets.TcpClient("localhost", server.Port))
+        {
+            var ns = tcp.GetStream();
+            rt.Scan(project);
+            Assert.False(BitRead(ns, McDevices.Y, 0));
+            BitWrite(ns, McDevices.M, 0, true);               // parallel branch closes
+            BitWrite(ns, McDevices.X, 2, true);               // rising edge
+            rt.Scan(project);
+            Assert.True(BitRead(ns, McDevices.Y, 0));
+            Assert.True(BitRead(ns, McDevices.M, 1));
+            Assert.Equal(5, mem.GetWord(McDevices.D, 0));
+            Assert.Equal(6, mem.GetWord(McDevices.D, 1));
+            Assert.Equal(1, mem.GetWord(McDevices.CN, 0));
+            Assert.False(BitRead(ns, McDevices.Y, 1));
+            rt.Scan(project);                                 // timer reaches its preset
+            Assert.True(BitRead(ns, McDevices.Y, 1));
+            Assert.Equal(1, mem.GetWord(McDevices.CN, 0));    // counter counts edges only
+            Assert.Equal(1, mem.GetWord(McDevices.D, 20));    // so does the rising contact
+            BitWrite(ns, McDevices.X, 1, true);               // NC opens the rung
+            rt.Scan(project);
+            Assert.False(BitRead(ns, McDevices.Y, 0));
+            Assert.True(BitRead(ns, McDevices.M, 1));
+            Assert.Equal(0, mem.GetWord(McDevices.TN, 0));
+        }
+        server.Stop();
     }
 
     [Fact]
@@ -144,11 +166,21 @@ public class SimulatorTests
         ((System.Windows.Forms.NumericUpDown)field("_numPort")).Value = 0;
         call("StartServer", null);
         call("AddWatch", new object[] { "D0100" });
+        call("AddWatch", new object[] { "M12" });
         var server = (McDeviceServer)field("_server");
+        var watch = (System.ComponentModel.BindingList<WatchItem>)field("_watch");
         using (var tcp = new System.Net.Sockets.TcpClient("localhost", server.Port))
-            McDeviceServerTests.Send(tcp.GetStream(), McDeviceServerTests.Frame(false, 0x1401, 0, 100, 0, 0, 0xA8, 1, 0, 0x34, 0x12));
-        call("RefreshView", null);
-        Assert.Equal("4660", ((System.ComponentModel.BindingList<WatchItem>)field("_watch"))[0].Value);
+        {
+            var ns = tcp.GetStream();
+            McDeviceServerTests.Send(ns, McDeviceServerTests.Frame(false, 0x1401, 0, 100, 0, 0, 0xA8, 1, 0, 0x34, 0x12));
+            BitWrite(ns, McDevices.M, 12, true);
+            call("RefreshView", null);
+            Assert.Equal("4660", watch[0].Value);
+            Assert.Equal("1", watch[1].Value);
+            watch[1].Value = "0";                             // typed into the table
+            call("WriteWatch", new object[] { watch[1] });
+            Assert.False(BitRead(ns, McDevices.M, 12));
+        }
         Assert.NotEmpty((System.ComponentModel.BindingList<McPacketRecord>)field("_packets"));
         form.Dispose();
 
