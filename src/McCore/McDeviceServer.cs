@@ -99,7 +99,8 @@ namespace zenrelin.McCore
         /// <summary>
         /// 处理的帧数（每个收到的完整帧 +1），便于确认是否有新的帧到达。
         /// </summary>
-        public long FrameCount { get; private set; }
+        public long FrameCount { get { return Interlocked.Read(ref _frameCount); } }
+        private long _frameCount;
 
         /// <summary>
         /// PlcType and CpuType read and write the same field, so setting either changes both.
@@ -266,7 +267,8 @@ namespace zenrelin.McCore
             }
             // A client already removed, for example by DisconnectAll, yields the default info. The
             // remote text passed in is still used for the endpoint whenever it is not null.
-            var clientInfo = (client != null && _infos.ContainsKey(client)) ? _infos[client] : default(McClientInfo);
+            McClientInfo clientInfo;
+            lock (_clientsLock) clientInfo = (client != null && _infos.ContainsKey(client)) ? _infos[client] : default(McClientInfo);
             Action<McPacketRecord> evt = PacketRecorded;
             if (evt != null) evt(new McPacketRecord {
                 Index = Interlocked.Increment(ref _packetIndex), Time = DateTime.Now,
@@ -365,7 +367,7 @@ namespace zenrelin.McCore
                     {
                         var frame = McFrame.ReadFrame(ns);
                         if (frame == null) break; // 对端关闭
-                        FrameCount++;
+                        Interlocked.Increment(ref _frameCount);
                         WriteVerbose(string.Format("[MC-Server] ← 收到 {0} 字节帧（第#{1}个） from {2}",
                             frame.Length, FrameCount, remote));
                         // The clone is taken before HandleFrame, and both the request and the
@@ -379,9 +381,11 @@ namespace zenrelin.McCore
                         // batch read of 3 words sends 2 + 7 + (2 + 6) = 17 bytes out.
                         _stats.AddBytes(frame.Length, outbound);
                         McClientInfo clientInfo;
+                        bool known;
+                        lock (_clientsLock) known = _infos.TryGetValue(client, out clientInfo);
                         // If DisconnectAll has already removed the entry, the per-client totals
                         // are left alone; the server-wide totals above are still updated.
-                        if (_infos.TryGetValue(client, out clientInfo))
+                        if (known)
                         {
                             Interlocked.Add(ref clientInfo.TotalIn, frame.Length);
                             Interlocked.Add(ref clientInfo.TotalOut, outbound);
@@ -451,7 +455,6 @@ namespace zenrelin.McCore
             // with BadSubcommand before the command is examined.
             if (sub != 0x0000 && sub != 0x0001)
             {
-                _stats.AddError();
                 return BuildResponse(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo,
                                      McError.BadSubcommand, new byte[0]);
             }
@@ -465,7 +468,6 @@ namespace zenrelin.McCore
                 case 0x0403: return HandleRandomRead (is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
                 case 0x1402: return HandleRandomWrite(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
                 default:
-                    _stats.AddError();
                     return BuildResponse(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo,
                                          McError.BadCommand, new byte[0]);
             }
@@ -644,10 +646,12 @@ namespace zenrelin.McCore
         /// covers the end code plus data. A 3E reply with 4 data bytes has length 6 and 2 + 7 + 6 =
         /// 15 bytes in total; the same reply in 4E is 19.
         /// </summary>
-        private static byte[] BuildResponse(bool is4E, int sequence,
+        private byte[] BuildResponse(bool is4E, int sequence,
                                             byte netNo, byte pcNo, byte ioLo, byte ioHi, byte stationNo,
                                             int endCode, byte[] data)
         {
+            // Every error reply, from the length check or any handler, counts as a failed request.
+            if (endCode != McError.OK) _stats.AddError();
             if (data == null) data = new byte[0];
             // 4E 应答帧在 subheader 之后带 2 字节序列号 + 2 字节保留
             int subLen = is4E ? (2 + 2 + 2) : 2;

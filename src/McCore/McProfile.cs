@@ -93,9 +93,9 @@ namespace zenrelin.McCore
             // t[McDevices.D] ends at 12000, while t[McDevices.X] keeps 0xFFF from SetCommon.
             SetCommon(t);
 
-            // Generic, R120 and any value without a case take default. For them only the SetCommon
-            // entries are non-zero, and M, L, B, T, C, SB, S, W, D and R stay 0. R16/R32 share one
-            // set of numbers, and so do FX5U/FX5UC.
+            // Any value without a case takes default, and for it only the SetCommon entries are
+            // non-zero. R16/R32 share the largest set of numbers with Generic and R120, and
+            // FX5U/FX5UC share one set.
             switch (type)
             {
                 case SimPlcType.R04:
@@ -116,6 +116,8 @@ namespace zenrelin.McCore
                     break;
                 case SimPlcType.R16:
                 case SimPlcType.R32:
+                case SimPlcType.R120:
+                case SimPlcType.Generic:
                     t[McDevices.M] = 131072; t[McDevices.L]  = 8192;
                     t[McDevices.B] = 8192;   t[McDevices.T]  = 2048;
                     t[McDevices.C] = 2048;   t[McDevices.SB] = 512;

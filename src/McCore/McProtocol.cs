@@ -86,11 +86,11 @@ namespace zenrelin.McCore
         /// <summary>3E 帧请求头长度。</summary>
         public const int HeaderLen3E = 15;
         /// <summary>4E 帧请求头长度。</summary>
-        public const int HeaderLen4E = 17;
+        public const int HeaderLen4E = 19;
         /// <summary>3E 帧响应头长度。</summary>
         public const int ResHeaderLen3E = 11;
         /// <summary>4E 帧响应头长度。</summary>
-        public const int ResHeaderLen4E = 13;
+        public const int ResHeaderLen4E = 15;
 
         /// <summary>最小帧长度 (3E 请求头)。</summary>
         public const int MinFrameLen = 15;

@@ -250,7 +250,7 @@ namespace zenrelin.McSimulator
                 Color c = Color.FromArgb(150, 158, 172), w = Color.FromArgb(255, 255, 255);
                 // Filling white after the frame is drawn hides the frame's top edge at y=3 inside
                 // the 7×7 tab; the outline is drawn after the fill so it stays visible.
-                using (Pen ep = Pen(c, 1.4f)) { g.FillRectangle(new SolidBrush(w), 14, 0, 7, 7); g.DrawRectangle(ep, 14, 0, 7, 7); }
+                using (Pen ep = Pen(c, 1.4f)) { using (SolidBrush wb = new SolidBrush(w)) g.FillRectangle(wb, 14, 0, 7, 7); g.DrawRectangle(ep, 14, 0, 7, 7); }
                 // The y of -0.5 nudges the 5.5pt text up by half a pixel inside the tab.
                 using (SolidBrush eb = new SolidBrush(Color.FromArgb(0, 0, 200))) { using (Font fn = new Font("Segoe UI", 5.5f, FontStyle.Bold)) { g.DrawString("EN", fn, eb, new RectangleF(14, -0.5f, 7, 7), FCenter); } }
             }

@@ -44,7 +44,7 @@ namespace zenrelin.McSimulator
                 {
                     var r = probe.Loopback(new byte[0]);
                     ExpectOk(r);
-                    if (r.RequestType != 0xC056) return "请求类型=" + r.RequestType.ToString("X4");
+                    if (r.RequestType != 0xC056) throw new Exception("请求类型=" + r.RequestType.ToString("X4"));
                     return "环回通过";
                 });
 
@@ -58,7 +58,7 @@ namespace zenrelin.McSimulator
                     ExpectOk(r);
                     var ws = McClientProbe.WordsOf(r);
                     for (int i = 0; i < 4; i++)
-                        if (ws[i] != values[i]) return "D" + i + " 不一致";
+                        if (ws[i] != values[i]) throw new Exception("D" + i + " 不一致");
                     return "D[0..3] = " + string.Join(",", ws.Take(4));
                 });
 
@@ -70,7 +70,7 @@ namespace zenrelin.McSimulator
                     ExpectOk(r);
                     var bits = McClientProbe.BitsOf(r, 4);
                     if (!(bits[0] && !bits[1] && bits[2]))
-                        return "M0..M3=" + string.Join(",", bits.Select(b => b ? "1" : "0"));
+                        throw new Exception("M0..M3=" + string.Join(",", bits.Select(b => b ? "1" : "0")));
                     return "M0..M3 = " + string.Join(",", bits.Select(b => b ? "1" : "0"));
                 });
 
@@ -108,7 +108,7 @@ namespace zenrelin.McSimulator
                     // 0x0309 and is expected as 09 03, low byte first.
                     var r2 = probe.BatchReadWords(0xA8, 0x2BC, 1);
                     if (r2.Data.Length != 2 || r2.Data[0] != 0x09 || r2.Data[1] != 0x03)
-                        return "Latest 不一致";
+                        throw new Exception("Latest 不一致");
                     return McClientProbe.WordsOf(r2).Length > 0 ? "D[700]=" + McClientProbe.WordsOf(r2)[0] : "ok";
                 });
 

@@ -87,6 +87,7 @@ public class McDeviceServerTests
         Assert.False(mem.IsValid(McDevices.D, 11999, 2));
         mem.SetProfile(SimPlcType.Generic);
         Assert.Equal(393216, mem.LimitOf(McDevices.D));
+        Assert.Equal(393216, McProfile.DeviceLimits(SimPlcType.R120)[McDevices.D]);
     }
 
     static byte[] Sub(byte[] a, int from) { var r = new byte[a.Length - from]; Array.Copy(a, from, r, 0, r.Length); return r; }

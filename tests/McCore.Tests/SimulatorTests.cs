@@ -155,6 +155,26 @@ public class SimulatorTests
         Assert.Equal(McDevices.D, WatchItem.Parse("d0100").Code);
         Assert.Equal(100, WatchItem.Parse("D0100").Number);
         Assert.Null(WatchItem.Parse("DT0100"));
+
+        // a peer in the probe's layout that answers every request OK with eight zero bytes
+        var peer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        peer.Start();
+        new System.Threading.Thread(() =>
+        {
+            using (var c = peer.AcceptTcpClient())
+            {
+                var r = new BinaryReader(c.GetStream());
+                byte[] h;
+                while ((h = r.ReadBytes(4)).Length == 4)
+                {
+                    byte[] body = r.ReadBytes(h[0] == 0x54 ? r.ReadUInt16() : h[2] | h[3] << 8);
+                    c.GetStream().Write(new byte[] { 0xD0, 0, body[0], body[1], 10, 0 }.Concat(new byte[10]).ToArray(), 0, 16);
+                }
+            }
+        }) { IsBackground = true }.Start();
+        var items = McSelfTest.RunAll("localhost", ((System.Net.IPEndPoint)peer.LocalEndpoint).Port);
+        peer.Stop();
+        Assert.Equal(new[] { false, false, false, true, true, true, false, true, true }, items.Select(i => i.Pass));
     }
 
     [Fact]
