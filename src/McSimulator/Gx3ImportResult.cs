@@ -3,8 +3,6 @@
  * and checks nothing itself.
  */
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Windows.Forms;
 
 namespace zenrelin.McSimulator {
     internal sealed class Gx3ImportResult {

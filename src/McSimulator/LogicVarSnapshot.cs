@@ -2,7 +2,6 @@
  * Holds one logic variable's name, address, type, value and key as plain strings, with no behavior
  * of its own.
  */
-using System.Runtime.CompilerServices;
 
 namespace zenrelin.McSimulator
 {

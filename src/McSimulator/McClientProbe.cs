@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 
 namespace zenrelin.McSimulator
 {
@@ -28,7 +27,6 @@ namespace zenrelin.McSimulator
         /// </summary>
         private ushort _sequence;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Connect(string host, int port)
         {
             _tcp = new TcpClient();
@@ -40,7 +38,6 @@ namespace zenrelin.McSimulator
             _tcp.ReceiveTimeout = 5000;
             _stream = _tcp.GetStream();
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Close()
         {
             // Each close is wrapped separately, so a failure closing the stream still lets the
@@ -52,11 +49,9 @@ namespace zenrelin.McSimulator
             _tcp = null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose() => Close();
 
         /// <summary>构造 MC 请求帧；共用前半段数据部分保持一致。</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte[] BuildFrame(bool is4E, ushort seq, ushort cmd, ushort sub, byte[] data)
         {
             // Layout built here: optional 54 00 (4E only), then monitoring timer 10 00, then a
@@ -97,7 +92,6 @@ namespace zenrelin.McSimulator
             return body.ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte[] Exchange(byte[] request)
         {
             _stream.Write(request, 0, request.Length);
@@ -115,7 +109,6 @@ namespace zenrelin.McSimulator
             return full;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte[] ReadExact(int count)
         {
             // Loops because one NetworkStream.Read may return fewer bytes than asked. A return of
@@ -132,7 +125,6 @@ namespace zenrelin.McSimulator
             return buffer;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse Execute(ushort cmd, ushort sub, byte[] data, bool is4E = false, ushort seq = 0)
         {
             // A non-zero seq is sent as given and leaves the counter untouched, while 0 means take
@@ -148,11 +140,9 @@ namespace zenrelin.McSimulator
         /// Returns the frame bytes without sending them, with seq used exactly as passed, including
         /// 0. Several such frames can be concatenated for ExchangeTwo.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] BuildFramePublic(ushort cmd, ushort sub, byte[] data, bool is4E, ushort seq)
             => BuildFrame(is4E, seq, cmd, sub, data ?? new byte[0]);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse[] ExchangeTwo(byte[] requests)
         {
             // Sends the whole buffer in one write, then reads two replies back to back using the
@@ -172,7 +162,6 @@ namespace zenrelin.McSimulator
         }
 
         /// <summary>解析响应主体：子头(2)+序列(2)+数据长度(2)+结束码(2)+数据(n)。</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static McResponse ParseResponse(byte[] resp)
         {
             int i = 0, seq;
@@ -199,12 +188,10 @@ namespace zenrelin.McSimulator
             return new McResponse { Sequence = seq, EndCode = endCode, Data = dataPart, Is4E = is4E };
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse Loopback(byte[] data, bool is4E = false, ushort seq = 0)
             => Execute(0xC056, 0x0000, data, is4E, seq);
 
         // ---------------- 批量/随机读写 ----------------
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse BatchWriteWords(byte code, int start, ushort[] values, bool is4E = false)
         {
             // Data block: the start address as 3 little-endian bytes (bits above 23 are dropped),
@@ -221,7 +208,6 @@ namespace zenrelin.McSimulator
             return Execute(0x1401, 0x0000, data.ToArray(), is4E);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse BatchReadWords(byte code, int start, int count, bool is4E = false)
         {
             // Same 6-byte head as BatchWriteWords but without values. The count keeps only its low
@@ -236,7 +222,6 @@ namespace zenrelin.McSimulator
             return Execute(0x0401, 0x0000, data.ToArray(), is4E);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse BatchWriteBits(byte code, int start, bool[] bits, bool is4E = false)
         {
             // Each bit takes a whole byte, 01 for true and 00 for false, rather than being packed.
@@ -252,7 +237,6 @@ namespace zenrelin.McSimulator
             return Execute(0x1401, 0x0001, data.ToArray(), is4E);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse BatchReadBits(byte code, int start, int count, bool is4E = false)
         {
             // Pair the reply with BitsOf, which reads the data as packed bits, lowest bit first.
@@ -266,7 +250,6 @@ namespace zenrelin.McSimulator
             return Execute(0x0401, 0x0001, data.ToArray(), is4E);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse RandomWriteWords(byte code, int[] addresses, ushort[] values, bool is4E = false)
         {
             // The address list carries no count, and value i is paired with address i only by
@@ -279,14 +262,12 @@ namespace zenrelin.McSimulator
             return Execute(0x1402, 0x0000, data.ToArray(), is4E);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse RandomReadWords(byte code, int[] addresses, bool is4E = false)
         {
             byte[] list = BuildAddressList(code, addresses);
             return Execute(0x0403, 0x0000, list, is4E);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse RandomWriteBits(byte code, int[] addresses, bool[] bits, bool is4E = false)
         {
             byte[] list = BuildAddressList(code, addresses);
@@ -298,14 +279,12 @@ namespace zenrelin.McSimulator
             return Execute(0x1402, 0x0001, data.ToArray(), is4E);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public McResponse RandomReadBits(byte code, int[] addresses, bool is4E = false)
         {
             byte[] list = BuildAddressList(code, addresses);
             return Execute(0x0403, 0x0001, list, is4E);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] BuildAddressList(byte code, int[] addresses)
         {
             // Each address becomes 4 bytes: 3 little-endian address bytes, then the device code.
@@ -323,7 +302,6 @@ namespace zenrelin.McSimulator
             return d.ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static ushort[] WordsOf(McResponse r)
         {
             // Pairs Data bytes low byte first, so 09 03 reads as 777. A trailing odd byte is
@@ -334,7 +312,6 @@ namespace zenrelin.McSimulator
             return list.ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool[] BitsOf(McResponse r, int count)
         {
             var list = new List<bool>();

@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using zenrelin.McCore;
 
 namespace zenrelin.McSimulator
@@ -22,7 +21,6 @@ namespace zenrelin.McSimulator
     /// </summary>
     public static class McSelfTest
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static SelfTestItem[] RunAll(string host, int port)
         {
             var result = new List<SelfTestItem>();
@@ -146,7 +144,6 @@ namespace zenrelin.McSimulator
             return result.ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] BuildReadData(byte code, int start, int count)
         {
             // Same 6-byte head as the probe's batch requests: a 3-byte little-endian start, the
@@ -161,7 +158,6 @@ namespace zenrelin.McSimulator
             return d.ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static void ExpectOk(McResponse r)
         {
             // The end code goes into the message as four hex digits, so the failed check's detail
@@ -170,7 +166,6 @@ namespace zenrelin.McSimulator
                 throw new Exception("endCode=0x" + r.EndCode.ToString("X4"));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static void Check(List<SelfTestItem> list, string name, Func<string> action)
         {
             try

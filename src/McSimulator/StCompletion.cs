@@ -68,7 +68,6 @@ namespace zenrelin.McSimulator
         /// was added first. The returned list is already sorted with Compare, which Query's
         /// empty-word branch relies on.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static List<StCompletionItem> Build(List<LogicVar> externalVars, string source)
         {
             var pool = new List<StCompletionItem>();
@@ -115,7 +114,6 @@ namespace zenrelin.McSimulator
         /// added only when prefixes fall short. For example, "OS" matches nothing by prefix but
         /// finds ACOS and COS by substring.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static List<StCompletionItem> Query(List<StCompletionItem> pool,
                                                     string word, int max)
         {
@@ -153,7 +151,6 @@ namespace zenrelin.McSimulator
         /// result is "D10". With the caret right after a space, the result is empty and start
         /// equals caret.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static string CurrentWord(string text, int caret, out int start)
         {
             start = caret;
@@ -166,7 +163,6 @@ namespace zenrelin.McSimulator
         /// so an unterminated block comment or string before pos counts as inside. After a block
         /// comment, i rests on its closing parenthesis, and the loop increment steps past it.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool IsInCommentOrString(string text, int pos)
         {
             for (int i = 0; i < text.Length && i < pos; i++)
@@ -177,14 +173,12 @@ namespace zenrelin.McSimulator
             }
             return false;
         }
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void AddItem(List<StCompletionItem> pool, HashSet<string> seen, StCompletionItem item)
         {
             // HashSet.Add returns false for a text already seen in any letter case, so the first
             // item wins.
             if (seen.Add(item.Text)) pool.Add(item);
         }
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static bool IsTypeName(string s)
         {
             // Array.IndexOf uses default string equality, so the test is case-sensitive: "INT" is
@@ -192,7 +186,6 @@ namespace zenrelin.McSimulator
             if (Array.IndexOf(TypeNames, s) >= 0) return true;
             return false;
         }
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static bool IsAsciiIdent(string name)
         {
             if (name.Length == 0) return false;
@@ -201,7 +194,6 @@ namespace zenrelin.McSimulator
                 if (!(char.IsLetterOrDigit(name[i]) || name[i] == '_')) return false;
             return true;
         }
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static bool Matches(StCompletionItem item, string word, bool prefixOnly)
         {
             // Both modes compare ordinally ignoring case, so "en" prefix-matches END_IF.
@@ -209,7 +201,6 @@ namespace zenrelin.McSimulator
                 ? item.Text.StartsWith(word, StringComparison.OrdinalIgnoreCase)
                 : item.Text.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0;
         }
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static int Compare(StCompletionItem a, StCompletionItem b)
         {
             // Orders by the Kind enum's own values first, then by text ignoring case.
