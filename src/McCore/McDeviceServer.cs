@@ -253,16 +253,16 @@ namespace zenrelin.McCore
                 // A request beginning with 0x54 is treated as 4E, whose header has four more
                 // bytes, so the command word moves from bytes 11–12 to 15–16. For example, bytes
                 // 0x01 and 0x04 there give 0x0401, shown with the batch-read name.
-                int off = frame.Length >= 17 && frame[0] == 0x54 ? 4 : 0;
-                command = string.Format("0x{0:X4} {1}", ((int)frame[11 + off]) | (((int)frame[12 + off]) << 8), CommandName(((int)frame[11 + off]) | (((int)frame[12 + off]) << 8)));
+                int off = frame.Length >= 17 && frame[0] == McProtocol.SubHeader4EReq ? 4 : 0;
+                command = string.Format("0x{0:X4} {1}", frame[11 + off] | (frame[12 + off] << 8), CommandName(frame[11 + off] | (frame[12 + off] << 8)));
             }
             else if (!isRequest && frame != null && frame.Length >= 11)
             {
                 // Matches BuildResponse's layout. In 3E the end code sits at bytes 9–10, after the
                 // 2-byte subheader, 5 routing bytes and the 2-byte length; a response beginning
                 // with 0xD4 shifts it by four to 13–14.
-                int off = frame.Length >= 15 && frame[0] == 0xD4 ? 4 : 0;
-                endCode = ((int)frame[9 + off]) | (((int)frame[10 + off]) << 8);
+                int off = frame.Length >= 15 && frame[0] == McProtocol.SubHeader4ERes ? 4 : 0;
+                endCode = frame[9 + off] | (frame[10 + off] << 8);
                 command = EndCodeText(endCode);
             }
             // A client already removed, for example by DisconnectAll, yields the default info. The
@@ -273,7 +273,7 @@ namespace zenrelin.McCore
             if (evt != null) evt(new McPacketRecord {
                 Index = Interlocked.Increment(ref _packetIndex), Time = DateTime.Now,
                 Direction = isRequest ? "← 请求" : "→ 响应", IsRequest = isRequest,
-                Protocol = "MC-" + (frame != null && frame.Length >= 2 && (frame[0] == 0xD4 || frame[0] == 0x54) ? "4E" : "3E"),
+                Protocol = "MC-" + (frame != null && frame.Length >= 2 && (frame[0] == McProtocol.SubHeader4ERes || frame[0] == McProtocol.SubHeader4EReq) ? "4E" : "3E"),
                 Function = command, EndCode = endCode, ErrorCode = isRequest ? 0 : endCode,
                 Remote = remote ?? clientInfo.Remote, Length = frame == null ? 0 : frame.Length, IsError = endCode != 0, RequestBytes = requestFrame == null ? new byte[0] : (byte[])requestFrame.Clone(), PacketBytes = frame == null ? new byte[0] : (byte[])frame.Clone()
             });
@@ -285,10 +285,10 @@ namespace zenrelin.McCore
         /// </summary>
         private static string CommandName(int cmd)
         {
-            if (cmd == 0x0401) return "成批读取";
-            if (cmd == 0x1401) return "成批写入";
-            if (cmd == 0x0403) return "随机读取";
-            if (cmd == 0x1402) return "随机写入";
+            if (cmd == McProtocol.CmdBatchRead) return "成批读取";
+            if (cmd == McProtocol.CmdBatchWrite) return "成批写入";
+            if (cmd == McProtocol.CmdRandomRead) return "随机读取";
+            if (cmd == McProtocol.CmdRandomWrite) return "随机写入";
             return "软元件访问";
         }
 
@@ -449,11 +449,11 @@ namespace zenrelin.McCore
 
             McLog.Dbg("M-RX", BitConverter.ToString(frame, 0, frame.Length));
             WriteVerbose(string.Format("[MC-Server]   命令 0x{0:X4} 子命令 {1}{2}",
-                cmd, sub, cmd == 0x0401 ? "成批读<==" : cmd == 0x1401 ? "成批写==>" : cmd == 0x0403 ? "随机读<==" : cmd == 0x1402 ? "随机写==>" : cmd + " 未知指令！<*==>"));
+                cmd, sub, cmd == McProtocol.CmdBatchRead ? "成批读<==" : cmd == McProtocol.CmdBatchWrite ? "成批写==>" : cmd == McProtocol.CmdRandomRead ? "随机读<==" : cmd == McProtocol.CmdRandomWrite ? "随机写==>" : cmd + " 未知指令！<*==>"));
 
             // Only subcommands 0x0000 and 0x0001 are served. Any other value counts as an error and is answered
             // with BadSubcommand before the command is examined.
-            if (sub != 0x0000 && sub != 0x0001)
+            if (sub != McProtocol.SubWord && sub != McProtocol.SubBit)
             {
                 return BuildResponse(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo,
                                      McError.BadSubcommand, new byte[0]);
@@ -463,10 +463,10 @@ namespace zenrelin.McCore
             // is returned as is.
             switch (cmd)
             {
-                case 0x0401: return HandleBatchRead (is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
-                case 0x1401: return HandleBatchWrite(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
-                case 0x0403: return HandleRandomRead (is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
-                case 0x1402: return HandleRandomWrite(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
+                case McProtocol.CmdBatchRead: return HandleBatchRead (is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
+                case McProtocol.CmdBatchWrite: return HandleBatchWrite(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
+                case McProtocol.CmdRandomRead: return HandleRandomRead (is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
+                case McProtocol.CmdRandomWrite: return HandleRandomWrite(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo, sub, req);
                 default:
                     return BuildResponse(is4E, sequence, netNo, pcNo, ioLo, ioHi, stationNo,
                                          McError.BadCommand, new byte[0]);
@@ -490,14 +490,14 @@ namespace zenrelin.McCore
             byte code = req[3];
             int count = McPacketReader.Uint16(req, 4);
 
-            if (count < 1 || count > 960)
+            if (count < 1 || count > McProtocol.MaxWordPoints)
                 return BuildResponse(is4E, seq, netNo, pcNo, ioLo, ioHi, stationNo, McError.BadPointCount, new byte[0]);
             if (!_memory.IsValid(code, number, count))
                 return BuildResponse(is4E, seq, netNo, pcNo, ioLo, ioHi, stationNo, McError.AddressOutOfRange, new byte[0]);
 
             // Every point, bit or word, takes two bytes, low byte first; a bit device therefore
             // returns each point's full stored word.
-            byte[] data = McAddress.IsBit(code) ? new byte[count * 2] : new byte[count * 2];
+            byte[] data = new byte[count * 2];
             for (int i = 0; i < count; i++)
             {
                 ushort w = _memory.GetWord(code, number + i);
@@ -525,7 +525,7 @@ namespace zenrelin.McCore
             int number = McPacketReader.Int24(req, 0);
             byte code = req[3];
             int count = McPacketReader.Uint16(req, 4);
-            if (count < 1 || count > 960)
+            if (count < 1 || count > McProtocol.MaxWordPoints)
                 return BuildResponse(is4E, seq, netNo, pcNo, ioLo, ioHi, stationNo, McError.BadPointCount, new byte[0]);
             if (!_memory.IsValid(code, number, count))
                 return BuildResponse(is4E, seq, netNo, pcNo, ioLo, ioHi, stationNo, McError.AddressOutOfRange, new byte[0]);
@@ -662,7 +662,7 @@ namespace zenrelin.McCore
             int p;
             if (is4E)
             {
-                frame[0] = 0xD4; frame[1] = 0x00;
+                frame[0] = McProtocol.SubHeader4ERes; frame[1] = McProtocol.SubHeaderHigh;
                 // The request's sequence number is echoed back low byte first.
                 frame[2] = (byte)(sequence & 0xFF);
                 frame[3] = (byte)((sequence >> 8) & 0xFF);
@@ -671,7 +671,7 @@ namespace zenrelin.McCore
             }
             else
             {
-                frame[0] = 0xD0; frame[1] = 0x00;
+                frame[0] = McProtocol.SubHeader3ERes; frame[1] = McProtocol.SubHeaderHigh;
                 p = 2;
             }
             frame[p++] = netNo;

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using zenrelin.McCore;
 
 namespace zenrelin.McSimulator
 {
@@ -62,7 +63,7 @@ namespace zenrelin.McSimulator
             if (is4E)
             {
                 // 4E 子头（0x0054 = 扩展帧 4E）
-                body.Add(0x54); body.Add(0x00);
+                body.Add(McProtocol.SubHeader4EReq); body.Add(McProtocol.SubHeaderHigh);
             }
 
             // 最小监视计时器（任意）
@@ -168,7 +169,7 @@ namespace zenrelin.McSimulator
             bool is4E;
             // A first byte of D4 marks a 4E reply and shifts every later offset by 4. In both
             // cases the sequence is read from bytes 2 and 3.
-            if (resp[0] == 0xD4)
+            if (resp[0] == McProtocol.SubHeader4ERes)
             {
                 is4E = true;
                 i = 4; // D4 00 SS SS
@@ -189,7 +190,7 @@ namespace zenrelin.McSimulator
         }
 
         public McResponse Loopback(byte[] data, bool is4E = false, ushort seq = 0)
-            => Execute(0xC056, 0x0000, data, is4E, seq);
+            => Execute(0xC056, McProtocol.SubWord, data, is4E, seq);
 
         // ---------------- 批量/随机读写 ----------------
         public McResponse BatchWriteWords(byte code, int start, ushort[] values, bool is4E = false)
@@ -205,7 +206,7 @@ namespace zenrelin.McSimulator
             data.Add((byte)(values.Length & 0xFF));
             data.Add((byte)(values.Length >> 8));
             foreach (var v in values) { data.Add((byte)(v & 0xFF)); data.Add((byte)(v >> 8)); }
-            return Execute(0x1401, 0x0000, data.ToArray(), is4E);
+            return Execute(McProtocol.CmdBatchWrite, McProtocol.SubWord, data.ToArray(), is4E);
         }
 
         public McResponse BatchReadWords(byte code, int start, int count, bool is4E = false)
@@ -219,7 +220,7 @@ namespace zenrelin.McSimulator
             data.Add(code);
             data.Add((byte)(count & 0xFF));
             data.Add((byte)(count >> 8));
-            return Execute(0x0401, 0x0000, data.ToArray(), is4E);
+            return Execute(McProtocol.CmdBatchRead, McProtocol.SubWord, data.ToArray(), is4E);
         }
 
         public McResponse BatchWriteBits(byte code, int start, bool[] bits, bool is4E = false)
@@ -234,7 +235,7 @@ namespace zenrelin.McSimulator
             data.Add((byte)(bits.Length & 0xFF));
             data.Add((byte)(bits.Length >> 8));
             foreach (var b in bits) data.Add((byte)(b ? 0x01 : 0x00));
-            return Execute(0x1401, 0x0001, data.ToArray(), is4E);
+            return Execute(McProtocol.CmdBatchWrite, McProtocol.SubBit, data.ToArray(), is4E);
         }
 
         public McResponse BatchReadBits(byte code, int start, int count, bool is4E = false)
@@ -247,7 +248,7 @@ namespace zenrelin.McSimulator
             data.Add(code);
             data.Add((byte)(count & 0xFF));
             data.Add((byte)(count >> 8));
-            return Execute(0x0401, 0x0001, data.ToArray(), is4E);
+            return Execute(McProtocol.CmdBatchRead, McProtocol.SubBit, data.ToArray(), is4E);
         }
 
         public McResponse RandomWriteWords(byte code, int[] addresses, ushort[] values, bool is4E = false)
@@ -259,13 +260,13 @@ namespace zenrelin.McSimulator
             var data = new List<byte>(list.Length + values.Length * 2);
             data.AddRange(list);
             foreach (var v in values) { data.Add((byte)(v & 0xFF)); data.Add((byte)(v >> 8)); }
-            return Execute(0x1402, 0x0000, data.ToArray(), is4E);
+            return Execute(McProtocol.CmdRandomWrite, McProtocol.SubWord, data.ToArray(), is4E);
         }
 
         public McResponse RandomReadWords(byte code, int[] addresses, bool is4E = false)
         {
             byte[] list = BuildAddressList(code, addresses);
-            return Execute(0x0403, 0x0000, list, is4E);
+            return Execute(McProtocol.CmdRandomRead, McProtocol.SubWord, list, is4E);
         }
 
         public McResponse RandomWriteBits(byte code, int[] addresses, bool[] bits, bool is4E = false)
@@ -276,13 +277,13 @@ namespace zenrelin.McSimulator
             var data = new List<byte>(list.Length + bits.Length);
             data.AddRange(list);
             foreach (var b in bits) data.Add((byte)(b ? 0x01 : 0x00));
-            return Execute(0x1402, 0x0001, data.ToArray(), is4E);
+            return Execute(McProtocol.CmdRandomWrite, McProtocol.SubBit, data.ToArray(), is4E);
         }
 
         public McResponse RandomReadBits(byte code, int[] addresses, bool is4E = false)
         {
             byte[] list = BuildAddressList(code, addresses);
-            return Execute(0x0403, 0x0001, list, is4E);
+            return Execute(McProtocol.CmdRandomRead, McProtocol.SubBit, list, is4E);
         }
 
         private static byte[] BuildAddressList(byte code, int[] addresses)

@@ -51,8 +51,8 @@ namespace zenrelin.McSimulator
                     // A reply with fewer than four words makes ws[i] throw, which Check records as
                     // a failure.
                     var values = new ushort[] { 0x1122, 0x3344, 0x5566, 0x7788 };
-                    ExpectOk(probe.BatchWriteWords(0xA8, 0, values));
-                    var r = probe.BatchReadWords(0xA8, 0, 4);
+                    ExpectOk(probe.BatchWriteWords(McDevices.D, 0, values));
+                    var r = probe.BatchReadWords(McDevices.D, 0, 4);
                     ExpectOk(r);
                     var ws = McClientProbe.WordsOf(r);
                     for (int i = 0; i < 4; i++)
@@ -63,8 +63,8 @@ namespace zenrelin.McSimulator
                 Check(result, "批量写/读 M 点位", () =>
                 {
                     // Only M0..M2 are compared; M3 appears in the detail but is not checked.
-                    ExpectOk(probe.BatchWriteBits(0x90, 0, new[] { true, false, true, false }));
-                    var r = probe.BatchReadBits(0x90, 0, 4);
+                    ExpectOk(probe.BatchWriteBits(McDevices.M, 0, new[] { true, false, true, false }));
+                    var r = probe.BatchReadBits(McDevices.M, 0, 4);
                     ExpectOk(r);
                     var bits = McClientProbe.BitsOf(r, 4);
                     if (!(bits[0] && !bits[1] && bits[2]))
@@ -77,7 +77,7 @@ namespace zenrelin.McSimulator
                     // Only the end code is checked; the values are not read back here.
                     var addrs = new[] { 10, 30, 55, 180, 140 };
                     var vals = new ushort[] { 11, 33, 55, 17, 14 };
-                    ExpectOk(probe.RandomWriteWords(0xA8, addrs, vals));
+                    ExpectOk(probe.RandomWriteWords(McDevices.D, addrs, vals));
                     return "无错误码";
                 });
 
@@ -93,18 +93,18 @@ namespace zenrelin.McSimulator
                     // BuildReadData gives start 0 and count 1000 (E8 03), and the 2000 zero bytes
                     // are 1000 zero words. This batch write therefore sets D0..D999 to zero,
                     // including the values written by the earlier D check.
-                    byte[] buf = BuildReadData(0xA8, 0, 1000).Concat(new byte[2000]).ToArray();
-                    ExpectOk(probe.Execute(0x1401, 0x0000, buf));
+                    byte[] buf = BuildReadData(McDevices.D, 0, 1000).Concat(new byte[2000]).ToArray();
+                    ExpectOk(probe.Execute(McProtocol.CmdBatchWrite, McProtocol.SubWord, buf));
                     return "写-1000 ok";
                 });
 
                 Check(result, "帧级环回/批量/随机 等效性", () =>
                 {
                     // 随机写入 D700 后再批量读回比对
-                    ExpectOk(probe.RandomWriteWords(0xA8, new[] { 700 }, new ushort[] { 777 }));
+                    ExpectOk(probe.RandomWriteWords(McDevices.D, new[] { 700 }, new ushort[] { 777 }));
                     // 0x2BC is 700, so this reads back the word just written at D700. 777 is
                     // 0x0309 and is expected as 09 03, low byte first.
-                    var r2 = probe.BatchReadWords(0xA8, 0x2BC, 1);
+                    var r2 = probe.BatchReadWords(McDevices.D, 0x2BC, 1);
                     if (r2.Data.Length != 2 || r2.Data[0] != 0x09 || r2.Data[1] != 0x03)
                         throw new Exception("Latest 不一致");
                     return McClientProbe.WordsOf(r2).Length > 0 ? "D[700]=" + McClientProbe.WordsOf(r2)[0] : "ok";
