@@ -31,8 +31,7 @@ namespace zenrelin.McSimulator {
         }
 
         private void Card_Paint(object sender, PaintEventArgs e) {
-            var g = e.Graphics;
-            ZenrelinUi.PaintCard(g, _card.ClientRectangle, DisplayRectangle);
+            ZenrelinUi.PaintCard(e.Graphics, _card.ClientRectangle, DisplayRectangle);
         }
 
         private void BuildDocument() {
@@ -85,7 +84,7 @@ namespace zenrelin.McSimulator {
         private static int MeasureText(string text, Font font, int width) {
             using (var bmp = new Bitmap(1, 1)) using (var g = Graphics.FromImage(bmp)) {
                 return (int)Math.Ceiling(g.MeasureString(text, font,
-                    width, ZenrelinUi.TextFormatFlags).Height);
+                    width, ZenrelinUi.WrapFormat).Height);
             }
         }
 
@@ -117,7 +116,6 @@ namespace zenrelin.McSimulator {
             this._btnClose = new Button();
             this.SuspendLayout();
 
-            Font = Font;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             Text = "联系与反馈";
             StartPosition = FormStartPosition.CenterParent;
@@ -126,13 +124,13 @@ namespace zenrelin.McSimulator {
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(ZenrelinUi.Scale(480, DisplayRectangle),
                                   ZenrelinUi.Scale(420, DisplayRectangle));
-            BackColor = ZenrelinUi.Mac(230, 230, 235);
+            BackColor = ZenrelinUi.Rgb(230, 230, 235);
             MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false;
 
             _lblTitle.Text = "联系与反馈";
             _lblTitle.Location = new Point(ZenrelinUi.Scale(32, DisplayRectangle),
                                            ZenrelinUi.Scale(24, DisplayRectangle));
-            _lblTitle.ForeColor = ZenrelinUi.Mac(30, 30, 30);
+            _lblTitle.ForeColor = ZenrelinUi.Rgb(30, 30, 30);
             _lblTitle.Font = new Font(Font.FontFamily,
                 ZenrelinUi.Scale(16, DisplayRectangle), FontStyle.Bold);
             _lblTitle.AutoSize = true;
@@ -140,7 +138,7 @@ namespace zenrelin.McSimulator {
             _lblSub.Text = "使用渠道与邮箱反馈";
             _lblSub.Location = new Point(ZenrelinUi.Scale(32, DisplayRectangle),
                                          ZenrelinUi.Scale(52, DisplayRectangle));
-            _lblSub.ForeColor = ZenrelinUi.Mac(120, 120, 120);
+            _lblSub.ForeColor = ZenrelinUi.Rgb(120, 120, 120);
             _lblSub.AutoSize = true;
 
             _card.Location = new Point(ZenrelinUi.Scale(32, DisplayRectangle),
@@ -152,7 +150,7 @@ namespace zenrelin.McSimulator {
 
             _lblHead.AutoSize = false;
             _lblHead.Text = "使用时的渠道：研究所，代理商，网络";
-            _lblHead.ForeColor = ZenrelinUi.Mac(30, 30, 30);
+            _lblHead.ForeColor = ZenrelinUi.Rgb(30, 30, 30);
             _lblHead.Font = new Font(Font.FontFamily,
                 ZenrelinUi.Scale(13, DisplayRectangle), FontStyle.Bold);
             _lblHead.TextAlign = ContentAlignment.TopLeft;
@@ -161,7 +159,7 @@ namespace zenrelin.McSimulator {
 
             _contact1.AutoSize = false;
             _contact1.Text = "网络: CSDN: example_user";
-            _contact1.ForeColor = ZenrelinUi.Mac(50, 50, 50);
+            _contact1.ForeColor = ZenrelinUi.Rgb(50, 50, 50);
             _contact1.Font = ZenrelinUi.DefaultText(DisplayRectangle);
             _contact1.TextAlign = ContentAlignment.TopLeft;
             _contact1.Name = "line1";
@@ -169,7 +167,7 @@ namespace zenrelin.McSimulator {
 
             _contact2 = new Label {
                 Text = "研究所：QQ: 10000000  电话: 13800000000",
-                ForeColor = ZenrelinUi.Mac(50, 50, 50),
+                ForeColor = ZenrelinUi.Rgb(50, 50, 50),
                 Font = ZenrelinUi.DefaultText(DisplayRectangle),
                 AutoSize = false,
                 TextAlign = ContentAlignment.TopLeft,
@@ -179,7 +177,7 @@ namespace zenrelin.McSimulator {
 
             _contact3.AutoSize = false;
             _contact3.Text = "代理商：示例代理 QQ 10000001  电话 13800000001";
-            _contact3.ForeColor = ZenrelinUi.Mac(50, 50, 50);
+            _contact3.ForeColor = ZenrelinUi.Rgb(50, 50, 50);
             _contact3.Font = ZenrelinUi.DefaultText(DisplayRectangle);
             _contact3.TextAlign = ContentAlignment.TopLeft;
             _contact3.Name = "line3";

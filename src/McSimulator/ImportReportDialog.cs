@@ -183,13 +183,13 @@ namespace zenrelin.McSimulator {
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(ZenrelinUi.Scale(600, DisplayRectangle),
                                   ZenrelinUi.Scale(600, DisplayRectangle));
-            BackColor = ZenrelinUi.Mac(230, 230, 235);
+            BackColor = ZenrelinUi.Rgb(230, 230, 235);
             MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false;
 
             _lblTitle.Text = "导入报告";
             _lblTitle.Location = new Point(ZenrelinUi.Scale(32, DisplayRectangle),
                                            ZenrelinUi.Scale(24, DisplayRectangle));
-            _lblTitle.ForeColor = ZenrelinUi.Mac(30, 30, 30);
+            _lblTitle.ForeColor = ZenrelinUi.Rgb(30, 30, 30);
             _lblTitle.Font = new Font(Font.FontFamily,
                 ZenrelinUi.Scale(16, DisplayRectangle), FontStyle.Bold);
             _lblTitle.AutoSize = true;
@@ -197,7 +197,7 @@ namespace zenrelin.McSimulator {
             _lblSub.Text = "";
             _lblSub.Location = new Point(ZenrelinUi.Scale(32, DisplayRectangle),
                                          ZenrelinUi.Scale(52, DisplayRectangle));
-            _lblSub.ForeColor = ZenrelinUi.Mac(120, 120, 120);
+            _lblSub.ForeColor = ZenrelinUi.Rgb(120, 120, 120);
             _lblSub.AutoSize = true;
 
             _colName.Text = "项目";
@@ -220,7 +220,7 @@ namespace zenrelin.McSimulator {
             _lblDiag.Text = "诊断与建议：";
             _lblDiag.Location = new Point(ZenrelinUi.Scale(32, DisplayRectangle),
                                           ZenrelinUi.Scale(396, DisplayRectangle));
-            _lblDiag.ForeColor = ZenrelinUi.Mac(30, 30, 30);
+            _lblDiag.ForeColor = ZenrelinUi.Rgb(30, 30, 30);
             _lblDiag.AutoSize = true;
 
             _txtDiag.Location = new Point(ZenrelinUi.Scale(32, DisplayRectangle),

@@ -11,7 +11,7 @@ namespace zenrelin.McSimulator
     internal static class ZenrelinUi
     {
         /// <summary>Wraps words and cuts at whole lines when text is measured.</summary>
-        public static readonly StringFormat TextFormatFlags = new StringFormat(StringFormatFlags.LineLimit);
+        public static readonly StringFormat WrapFormat = new StringFormat(StringFormatFlags.LineLimit);
 
         /// <summary>
         /// Sizes are given in 96-dpi design units; the dialogs scale with AutoScaleMode.Dpi, so
@@ -22,7 +22,7 @@ namespace zenrelin.McSimulator
             return value;
         }
 
-        public static Color Mac(int r, int g, int b)
+        public static Color Rgb(int r, int g, int b)
         {
             return Color.FromArgb(r, g, b);
         }
@@ -40,7 +40,7 @@ namespace zenrelin.McSimulator
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using (var path = new GraphicsPath())
             using (var fill = new SolidBrush(Color.White))
-            using (var pen = new Pen(Mac(215, 215, 222)))
+            using (var pen = new Pen(Rgb(215, 215, 222)))
             {
                 path.AddArc(r.X, r.Y, radius * 2, radius * 2, 180, 90);
                 path.AddArc(r.Right - radius * 2, r.Y, radius * 2, radius * 2, 270, 90);
@@ -56,8 +56,8 @@ namespace zenrelin.McSimulator
         {
             b.FlatStyle = FlatStyle.Flat;
             b.BackColor = Color.White;
-            b.ForeColor = Mac(30, 30, 30);
-            b.FlatAppearance.BorderColor = Mac(200, 200, 206);
+            b.ForeColor = Rgb(30, 30, 30);
+            b.FlatAppearance.BorderColor = Rgb(200, 200, 206);
         }
 
         public static void StylePrimaryButton(Button b)
