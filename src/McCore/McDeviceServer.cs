@@ -268,7 +268,7 @@ namespace zenrelin.McCore
             // A client already removed, for example by DisconnectAll, yields the default info. The
             // remote text passed in is still used for the endpoint whenever it is not null.
             McClientInfo clientInfo;
-            lock (_clientsLock) clientInfo = (client != null && _infos.ContainsKey(client)) ? _infos[client] : default(McClientInfo);
+            lock (_clientsLock) clientInfo = (client != null && _infos.ContainsKey(client)) ? _infos[client] : null;
             Action<McPacketRecord> evt = PacketRecorded;
             if (evt != null) evt(new McPacketRecord {
                 Index = Interlocked.Increment(ref _packetIndex), Time = DateTime.Now,
