@@ -105,7 +105,7 @@ namespace zenrelin.McSimulator
         private readonly HashSet<int> _folded = new HashSet<int>();             // 折叠的 rungIdx 集合（仅显示状态，不存盘）
         private readonly List<CellRef> _multiSel = new List<CellRef>();         // Ctrl/Shift 多选的卡片（任意数）
 
-        // 撤销/重做：GPJSON 快照
+        // 撤销/重做：JSON 快照
         private readonly List<string> _undo = new List<string>();
         private readonly List<string> _redo = new List<string>();
         private string _lastJson;                         // 最近一份入栈的快照（去重用）
